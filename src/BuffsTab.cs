@@ -86,7 +86,7 @@ namespace UniversalCooldownUI
         {
             // Old clones are removed and all data cleared, so the new menu is refilled from the
             // file or chat.
-            try { CleanupExisting(menu); }
+            try { CleanupExisting(_menu); }
             catch (System.Exception e) { Plugin.L.LogWarning("[BuffsTab] cleanup: " + e.Message); }
             ResetState();
             _remoteSections.Clear();
