@@ -49,7 +49,6 @@ namespace UnityEngine.UI
     {
         public enum Constraint
         {
-            Flexible,
             FixedColumnCount,
         }
 
@@ -63,7 +62,6 @@ namespace UnityEngine.UI
     {
         public enum FitMode
         {
-            Unconstrained,
             PreferredSize,
         }
 

@@ -523,7 +523,6 @@ namespace UnityEngine
     public enum RenderMode
     {
         ScreenSpaceOverlay,
-        ScreenSpaceCamera,
     }
 
     public class Canvas : MonoBehaviour
