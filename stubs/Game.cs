@@ -52,7 +52,7 @@ namespace StandInGame
         public void NewWorld(ulong platformId)
         {
             World?.Dispose();
-            World = new World("Client");
+            World = new World();
             EntityManager em = World.EntityManager;
             Entity user = em.CreateEntity(ComponentType.ReadOnly<LocalUser>(), ComponentType.ReadOnly<User>(),
                 ComponentType.ReadOnly<NetworkId>());

@@ -53,12 +53,6 @@ namespace Unity.Entities
 
     public class World
     {
-        public World(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
         public EntityManager EntityManager { get; } = new EntityManager();
         public bool IsCreated { get; private set; } = true;
 
