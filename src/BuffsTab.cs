@@ -362,7 +362,9 @@ namespace UniversalCooldownUI
             // Clicks on our button are read by PollClicks, not through the button's event.
             try { _button.onClick.RemoveAllListeners(); } catch { }
             // Keep only the ORIGINAL buttons in the fallback list - adopting our
-            // own selected button would make the clean-up leave it selected.
+            // own selected button would make the clean-up leave it selected. Cleared first, as a
+            // build that stopped early already filled it.
+            VanillaButtons.Clear();
             for (int i = 0; i < buttons.Length; i++) { VanillaButtons.Add(buttons[i]); }
 
             // Runs after the clone exists, so _button shares the strip with the vanilla buttons.
@@ -381,10 +383,13 @@ namespace UniversalCooldownUI
             AddBackground(_root.transform);
             _content = FindDeep(_root.transform, "AttributesTabContent");
             // _built stays false, so the next Tick with the menu open builds again.
-            // CleanupExisting at its start removes the button clone left in the strip.
+            // CleanupExisting at its start removes the button clone left in the strip; the
+            // window clone is not in Tabs, so it goes here.
             if (_content == null)
             {
                 Plugin.L.LogWarning("[BuffsTab] AttributesTabContent not found - the tab clone was not built");
+                Object.Destroy(_root);
+                _root = null;
                 return;
             }
             ClearContent();

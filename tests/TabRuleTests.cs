@@ -36,5 +36,18 @@ namespace UniversalCooldownUI.Tests
             Assert.Equal(1, game.Menu.CurrentTab);
             Assert.Equal("TabWindow1", game.ShownWindow().name);
         }
+
+        [Fact]
+        public void A_window_without_the_content_child_leaves_no_clones_behind()
+        {
+            Game game = new Game(0);
+            Transform windows = game.Menu.Tabs[0].parent;
+            windows.GetChild(3).GetChild(0).name = "OtherContent";
+            game.ShowMenu(0);
+            game.RunSeconds(0.5f);
+
+            Assert.Equal(4, windows.childCount);
+            Assert.Equal(4, game.Menu.TabButtons.Length);
+        }
     }
 }
