@@ -372,13 +372,13 @@ namespace UniversalCooldownUI
 
             // The clone of the current window provides background and rect; we
             // clear its children and own the layout below.
-            GameObject source2 = tabs[last].gameObject;
-            _root = Object.Instantiate(source2, source2.transform.parent);
+            GameObject sourceWindow = tabs[last].gameObject;
+            _root = Object.Instantiate(sourceWindow, sourceWindow.transform.parent);
             _root.name = "BloodTab";
             // The window starts hidden. Either the game shows it as a native tab, or
             // ActivateOverlay does.
             _root.SetActive(false);
-            _windowGroup = source2.transform.parent == null ? null : source2.transform.parent.GetComponent<CanvasGroup>();
+            _windowGroup = sourceWindow.transform.parent == null ? null : sourceWindow.transform.parent.GetComponent<CanvasGroup>();
 
             AddBackground(_root.transform);
             _content = FindDeep(_root.transform, "AttributesTabContent");
@@ -407,24 +407,24 @@ namespace UniversalCooldownUI
         {
             try
             {
-                int l = buttons.Length;
+                int count = buttons.Length;
                 // The new index is the old button count, so the game's own tabs keep their
                 // indexes. With 4 vanilla buttons, ours becomes index 4 and both arrays grow to 5.
                 // If the tab list is longer than the button list, the copy below throws and lands
                 // in the catch.
-                _tabIndex = l;
-                var newButtons = new Il2CppReferenceArray<SimpleStunButton>(l + 1);
-                for (int i = 0; i < l; i++) { newButtons[i] = buttons[i]; }
-                newButtons[l] = _button;
-                var newTabs = new Il2CppReferenceArray<RectTransform>(l + 1);
+                _tabIndex = count;
+                var newButtons = new Il2CppReferenceArray<SimpleStunButton>(count + 1);
+                for (int i = 0; i < count; i++) { newButtons[i] = buttons[i]; }
+                newButtons[count] = _button;
+                var newTabs = new Il2CppReferenceArray<RectTransform>(count + 1);
                 for (int i = 0; i < tabs.Length; i++) { newTabs[i] = tabs[i]; }
-                newTabs[l] = _root.GetComponent<RectTransform>();
+                newTabs[count] = _root.GetComponent<RectTransform>();
                 // The game's arrays are replaced, not resized. CleanupExisting later rebuilds them
                 // without our button and window, matched by name.
                 _menu.TabButtons = newButtons;
                 _menu.Tabs = newTabs;
                 _nativeTab = true;
-                Plugin.L.LogInfo("[BuffsTab] tab registered with the game as index " + _tabIndex + " (total " + (l + 1) + ")");
+                Plugin.L.LogInfo("[BuffsTab] tab registered with the game as index " + _tabIndex + " (total " + (count + 1) + ")");
             }
             catch (System.Exception e)
             {
@@ -1016,10 +1016,10 @@ namespace UniversalCooldownUI
             {
                 // The file wins. Chat data is used only when the file is missing or yields no
                 // sections.
-                string perCharacter = DataFileFor(_localId);
-                if (System.IO.File.Exists(perCharacter))
+                string path = DataFileFor(_localId);
+                if (System.IO.File.Exists(path))
                 {
-                    sections = ParseSections(System.IO.File.ReadAllText(perCharacter, Encoding.UTF8));
+                    sections = ParseSections(System.IO.File.ReadAllText(path, Encoding.UTF8));
                 }
             }
             catch (System.Exception e)
@@ -1320,14 +1320,14 @@ namespace UniversalCooldownUI
             grt.anchorMin = new Vector2(0f, 1f);
             grt.anchorMax = new Vector2(1f, 1f);
             grt.pivot = new Vector2(0.5f, 1f);
-            VerticalLayoutGroup q = group.AddComponent<VerticalLayoutGroup>();
-            q.spacing = 6f;
-            q.padding = new RectOffset { left = 12, right = 12, top = 10, bottom = 10 };
-            q.childAlignment = TextAnchor.UpperCenter;
-            q.childControlWidth = true;
-            q.childControlHeight = true;
-            q.childForceExpandWidth = true;
-            q.childForceExpandHeight = false;
+            VerticalLayoutGroup layout = group.AddComponent<VerticalLayoutGroup>();
+            layout.spacing = 6f;
+            layout.padding = new RectOffset { left = 12, right = 12, top = 10, bottom = 10 };
+            layout.childAlignment = TextAnchor.UpperCenter;
+            layout.childControlWidth = true;
+            layout.childControlHeight = true;
+            layout.childForceExpandWidth = true;
+            layout.childForceExpandHeight = false;
             // Without a header template or a title, the section has no header.
             if (_headerTemplate != null && !string.IsNullOrEmpty(title))
             {
