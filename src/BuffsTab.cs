@@ -270,7 +270,6 @@ namespace UniversalCooldownUI
             _active = false;
             _nativeTab = false;
             _tabIndex = -1;
-            _built = false;
             _root = null;
             _content = null;
             _button = null;
@@ -858,7 +857,7 @@ namespace UniversalCooldownUI
                     return personal;
                 }
             }
-            return System.IO.Path.Combine(dir, "universalcooldown_buffs.txt");
+            return System.IO.Path.Combine(dir, DataFilePrefix + ".txt");
         }
 
         private static void TryResolveLocalId(Unity.Entities.World world)
@@ -1112,7 +1111,7 @@ namespace UniversalCooldownUI
                 if (sections[s].Rows.Count <= 0)
                 {
                     // The hint row's "—" value keeps the section in grid form.
-                    sections[s].Rows.Add(new System.Collections.Generic.KeyValuePair<string, string>(Localization.EmptyHint(sections[s].Kind), "—"));
+                    sections[s].Rows.Add(new KeyValuePair<string, string>(Localization.EmptyHint(sections[s].Kind), "—"));
                 }
             }
             return sections;
@@ -1248,7 +1247,7 @@ namespace UniversalCooldownUI
             }
             if (sections.Count == 0)
             {
-                sections = new List<Section> { new Section { Kind = "", Title = "", Rows = { new System.Collections.Generic.KeyValuePair<string, string>(Localization.Loading, "") } } };
+                sections = new List<Section> { new Section { Kind = "", Title = "", Rows = { new KeyValuePair<string, string>(Localization.Loading, "") } } };
             }
             foreach (var section in sections)
             {
